@@ -123,7 +123,7 @@ namespace Updater
             #region Закрытие задублированного процесса (если найдет)
             try
             {
-                foreach (var item in Process.GetProcessesByName("WardenWise"))
+                foreach (var item in Process.GetProcessesByName(MyProcess.ProcessName))
                 {
                     try
                     {
