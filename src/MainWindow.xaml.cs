@@ -353,11 +353,7 @@ namespace Updater
         }
         public static void StartAntiCheat()
         {
-            try
-            {
-                Process.Start($"{Environment.CurrentDirectory}{Path.DirectorySeparatorChar}AntiCheat.exe");
-            }
-            catch { }
+            Process.Start($"{Environment.CurrentDirectory}{Path.DirectorySeparatorChar}AntiCheat.exe");
         }
 
         private static string CalculateMD5(string path)
@@ -486,7 +482,6 @@ namespace Updater
                     {
                         throw;
                     }
-                    catch { }
                 }
             }
             finally
@@ -502,6 +497,8 @@ namespace Updater
             long MaxContentLength = 0L;
             long RequestContentLength = 0L;
             byte[] buffer = new byte[1024];
+            Decoder decoder = Encoding.UTF8.GetDecoder();
+            char[] chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
             try
             {
                 while (MaxContentLength == 0L || totalBytesRead < MaxContentLength)
@@ -540,7 +537,7 @@ namespace Updater
                                         {
                                             // 获取已下载文件的长度
                                             totalBytesRead += num;
-                                            builder.Append(Encoding.UTF8.GetString(buffer, 0, num));
+                                            builder.Append(chars, 0, decoder.GetChars(buffer, 0, num, chars, 0));
                                             // 更新进度
                                             RequestContentLength += num;
 
@@ -572,12 +569,7 @@ namespace Updater
                     {
                         throw;
                     }
-                    catch { }
                 }
-            }
-            catch
-            {
-                return null;
             }
             finally
             {
