@@ -445,14 +445,14 @@ namespace Updater
                                     {
                                         using (var fs = new FileStream(FilePath, FileMode.Append))
                                         {
-                                            int num;
-                                            while ((num = stream.Read(buffer, 0, buffer.Length)) > 0)
+                                            int bytesRead;
+                                            while ((bytesRead = stream.Read(buffer, 0, buffer.Length)) > 0)
                                             {
                                                 // 获取已下载文件的长度
-                                                totalBytesRead += num;
+                                                totalBytesRead += bytesRead;
                                                 // 写入到文件流中
-                                                fs.Write(buffer, 0, num);
-                                                RequestContentLength += num;
+                                                fs.Write(buffer, 0, bytesRead);
+                                                RequestContentLength += bytesRead;
 
                                                 int getPercent = GetPercent(MaxContentLength, RequestContentLength);
                                                 _MainWindow_Ins.UpdateDownloadBar(FileName + " - " + GetSize(RequestContentLength), getPercent);
@@ -532,14 +532,14 @@ namespace Updater
                                     using (var stream = await response.Content.ReadAsStreamAsync())
                                     {
 
-                                        int num;
-                                        while ((num = stream.Read(buffer, 0, buffer.Length)) > 0)
+                                        int bytesRead;
+                                        while ((bytesRead = stream.Read(buffer, 0, buffer.Length)) > 0)
                                         {
                                             // 获取已下载文件的长度
-                                            totalBytesRead += num;
-                                            builder.Append(chars, 0, decoder.GetChars(buffer, 0, num, chars, 0));
+                                            totalBytesRead += bytesRead;
+                                            builder.Append(chars, 0, decoder.GetChars(buffer, 0, bytesRead, chars, 0));
                                             // 更新进度
-                                            RequestContentLength += num;
+                                            RequestContentLength += bytesRead;
 
                                             int getPercent = GetPercent(MaxContentLength, RequestContentLength);
                                             _MainWindow_Ins.UpdateDownloadBar(FileName + " - " + GetSize(RequestContentLength), getPercent);
@@ -577,13 +577,13 @@ namespace Updater
             }
             return builder.ToString();
         }
-        private static int GetPercent(long b, long a)
+        private static int GetPercent(long total, long current)
         {
-            if (b == 0)
+            if (total == 0)
             {
                 return 0;
             }
-            return (int)(a / ((decimal)b / 100));
+            return (int)(current / ((decimal)total / 100));
         }
         private static string GetSize(double len)
         {
