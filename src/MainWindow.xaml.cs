@@ -409,7 +409,6 @@ namespace Updater
             _MainWindow_Ins.ShowDownloadBar(FileName + " - 0.00 B");
             long totalBytesRead = 0L;
             long MaxContentLength = 0L;
-            long RequestContentLength = 0L;
             byte[] buffer = new byte[1024];
             try
             {
@@ -452,10 +451,8 @@ namespace Updater
                                                 totalBytesRead += bytesRead;
                                                 // 写入到文件流中
                                                 fs.Write(buffer, 0, bytesRead);
-                                                RequestContentLength += bytesRead;
 
-                                                int getPercent = GetPercent(MaxContentLength, RequestContentLength);
-                                                _MainWindow_Ins.UpdateDownloadBar(FileName + " - " + GetSize(RequestContentLength), getPercent);
+                                                _MainWindow_Ins.UpdateDownloadBar(FileName + " - " + GetSize(totalBytesRead), GetPercent(MaxContentLength, totalBytesRead));
 
 
                                             }
@@ -495,7 +492,6 @@ namespace Updater
             _MainWindow_Ins.ShowDownloadBar(FileName + " - 0.00 B");
             long totalBytesRead = 0L;
             long MaxContentLength = 0L;
-            long RequestContentLength = 0L;
             byte[] buffer = new byte[1024];
             Decoder decoder = Encoding.UTF8.GetDecoder();
             char[] chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
@@ -539,10 +535,7 @@ namespace Updater
                                             totalBytesRead += bytesRead;
                                             builder.Append(chars, 0, decoder.GetChars(buffer, 0, bytesRead, chars, 0));
                                             // 更新进度
-                                            RequestContentLength += bytesRead;
-
-                                            int getPercent = GetPercent(MaxContentLength, RequestContentLength);
-                                            _MainWindow_Ins.UpdateDownloadBar(FileName + " - " + GetSize(RequestContentLength), getPercent);
+                                            _MainWindow_Ins.UpdateDownloadBar(FileName + " - " + GetSize(totalBytesRead), GetPercent(MaxContentLength, totalBytesRead));
 
 
                                         }
@@ -597,8 +590,7 @@ namespace Updater
 
             // Adjust the format string to your preferences. For example "{0:0.#}{1}" would
             // show a single decimal place, and no space.
-            string result = string.Format("{0:0.##} {1}", len, sizes[order]);
-            return result;
+            return string.Format("{0:0.##} {1}", len, sizes[order]);
         }
 
         private void Window_MouseDown(object sender, MouseButtonEventArgs e)
